@@ -1,4 +1,3 @@
-using AxKHOpenAPILib;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -11,7 +10,6 @@ using CyvoLio.Models.Auth;
 using CyvoLio.Models.Kiwoom.Event.Order;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CyvoLio.Models.Kiwoom.Response.Chart;
 
 namespace CyvoLio
 {
