@@ -84,7 +84,7 @@ namespace CyvoLio
             stockDataGridView = grid("잔고_종목코드", "잔고_가능수량", "잔고_매입금액", "잔고_매도보류", "잔고_매도제외", "잔고_트레이딩뷰매수횟수");
             outstandingDataGridView = grid("미체결_종목코드");
             autoDataGridView = grid("자동_구분", "자동_종목코드", "자동_종목명", "자동_가격", "자동_수량", "자동_시간");
-            messagTextBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+            messagTextBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Size = new Size(400, 200) };
 
             var grids = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3 };
             grids.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60));
@@ -117,14 +117,14 @@ namespace CyvoLio
 
         private static FlowLayoutPanel flow(params Control[] controls)
         {
-            var panel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true };
+            var panel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true };
             panel.Controls.AddRange(controls);
             return panel;
         }
 
         private static FlowLayoutPanel pair(string label, params Control[] controls)
         {
-            var panel = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
+            var panel = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Margin = new Padding(0) };
             panel.Controls.Add(new Label { Text = label, AutoSize = true, Margin = new Padding(3, 7, 0, 0) });
             panel.Controls.AddRange(controls);
             return panel;
