@@ -20,7 +20,7 @@ namespace CyvoLio.Tests
     public sealed class Stub : IDisposable
     {
         static readonly Lazy<string> dll = new Lazy<string>(build);
-        static readonly HttpClient http = new HttpClient();
+        static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         readonly Process process;
         public readonly string Url;
 
