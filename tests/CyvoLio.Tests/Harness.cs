@@ -180,8 +180,8 @@ namespace CyvoLio.Tests
 
         public void Dispose()
         {
-            Ui.Do(() => forms.ForEach(f => f.Close()));
             stub?.Dispose();
+            Ui.Do(() => forms.ForEach(f => f.Close()));
         }
     }
 }
