@@ -133,9 +133,9 @@ JsonObject order(bool buy, JsonObject body, List<JsonObject> notices)
     if (s == null) return fail("종목정보가 없습니다.");
     long.TryParse((string)body["ord_qty"], out var qty);
     long.TryParse((string)body["ord_uv"], out var limit);
-    var market_ = (string)body["trde_tp"] == "3";
-    if (qty <= 0 || (!market_ && limit <= 0)) return fail("주문수량 또는 주문가격이 올바르지 않습니다.");
-    var fills = market_ || (buy ? limit >= s.price : limit <= s.price);
+    var isMarket = (string)body["trde_tp"] == "3";
+    if (qty <= 0 || (!isMarket && limit <= 0)) return fail("주문수량 또는 주문가격이 올바르지 않습니다.");
+    var fills = isMarket || (buy ? limit >= s.price : limit <= s.price);
     var holding = market.holdings.Find(h => h.code == s.code);
     if (buy && qty * (fills ? s.price : limit) > market.cash) return fail("주문가능금액이 부족합니다.");
     if (!buy && qty > (holding?.qty ?? 0)) return fail("매도가능수량이 부족합니다.");
