@@ -190,7 +190,7 @@ List<JsonObject> socket(Session session, JsonObject msg)
             session.Conditions.Add(seq);
             var data = cond.codes.Select(stock).Where(s => s != null).Select(s => (JsonNode)new JsonObject
             {
-                ["9001"] = "A" + s.code, ["302"] = s.name, ["10"] = s.price.ToString(), ["11"] = s.change.ToString("+0;-0;0"), ["12"] = s.rate, ["13"] = s.volume.ToString()
+                ["9001"] = "A" + s.code, ["302"] = s.name, ["10"] = signed(s, s.price), ["11"] = s.change.ToString("+0;-0;0"), ["12"] = s.rate, ["13"] = s.volume.ToString()
             });
             return [ok(new JsonObject { ["trnm"] = trnm, ["seq"] = seq, ["cont_yn"] = "N", ["next_key"] = "", ["data"] = new JsonArray(data.ToArray()) })];
         case "REG":
