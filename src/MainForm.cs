@@ -105,9 +105,9 @@ namespace CyvoLio
 
                             var itemCode = KV.Code(item["9001"]?.ToString());
                             var itemName = item["302"]?.ToString() ?? "";
-                            // Empty fields become "0" before parsing. Non-empty text is parsed as
-                            // it is.
-                            var currentPrice = long.Parse(string.IsNullOrEmpty(item["10"]?.ToString()) ? "0" : item["10"].ToString());
+                            // Empty fields become "0" before parsing. The price's sign only marks
+                            // a fall, so it is dropped.
+                            var currentPrice = Math.Abs(long.Parse(string.IsNullOrEmpty(item["10"]?.ToString()) ? "0" : item["10"].ToString()));
                             var changeRate = item["12"]?.ToString() ?? "0";
                             var changeValue = int.Parse(string.IsNullOrEmpty(item["11"]?.ToString()) ? "0" : item["11"].ToString());
                             var volume = int.Parse(string.IsNullOrEmpty(item["13"]?.ToString()) ? "0" : item["13"].ToString());
@@ -120,7 +120,7 @@ namespace CyvoLio
                             conditionItemDataGridView["조건종목_종목코드", 0].Value = itemCode.Trim();
                             conditionItemDataGridView["조건종목_종목명", 0].Value = itemName.Trim();
                             conditionItemDataGridView["조건종목_현재가", 0].Value = string.Format("{0:N0}", currentPrice);
-                            conditionItemDataGridView["조건종목_등락률", 0].Value = string.Format("{0:F2}", changeRate);
+                            conditionItemDataGridView["조건종목_등락률", 0].Value = string.Format("{0:F2}", decimal.TryParse(changeRate, out var rate) ? rate : 0m);
                             conditionItemDataGridView["조건종목_전일대비", 0].Value = string.Format("{0:N0}", changeValue);
                             conditionItemDataGridView["조건종목_거래량", 0].Value = string.Format("{0:N0}", volume);
                             conditionItemDataGridView["조건종목_거래대금", 0].Value = "0";
@@ -476,7 +476,7 @@ namespace CyvoLio
                         conditionItemDataGridView["조건종목_종목코드", 0].Value = 종목코드;
                         conditionItemDataGridView["조건종목_종목명", 0].Value = 종목명;
                         conditionItemDataGridView["조건종목_현재가", 0].Value = string.Format("{0:N0}", 현재가);
-                        conditionItemDataGridView["조건종목_등락률", 0].Value = string.Format("{0:F2}", 등락률);
+                        conditionItemDataGridView["조건종목_등락률", 0].Value = string.Format("{0:F2}", decimal.TryParse(등락률, out var rate) ? rate : 0m);
                         conditionItemDataGridView["조건종목_전일대비", 0].Value = string.Format("{0:N0}", 전일대비);
                         conditionItemDataGridView["조건종목_거래량", 0].Value = string.Format("{0:N0}", 거래량);
                         conditionItemDataGridView["조건종목_거래대금", 0].Value = "0";
@@ -629,7 +629,6 @@ namespace CyvoLio
                                 CommonFunction.WriteMessage(messagTextBox, "-------------------------------------------");
                                 CommonFunction.WriteMessage(messagTextBox, "매수포착 하였으나 이미 매수하거나 포착된 종목 입니다.");
                                 CommonFunction.WriteMessage(messagTextBox, "[자동 매수포착][주문 안함][" + 종목코드 + "][" + 종목명 + "]");
-                                return;
                             }
                             else
                             {
@@ -767,7 +766,7 @@ namespace CyvoLio
                         var itemObject = conditionObject.itemObjetList.Find(o => o.종목코드 == 종목코드);
                         if (itemObject != null)
                         {
-                            conditionObject.itemObjetList.Remove(itemObject);
+                            conditionObject.itemObjetList.RemoveAll(o => o.종목코드 == 종목코드);
                         }
                     }
 
