@@ -77,13 +77,8 @@ namespace CyvoLio
         {
             RunOnUI(() =>
             {
-                var seq = data["seq"]?.ToString()?.Trim();
-                var contYn = data["cont_yn"]?.ToString();
-                var nextKey = data["next_key"]?.ToString();
-                var returnCode = data["return_code"]?.ToString();
                 var conditionData = data["data"] as JArray;
 
-                int count = conditionData?.Count ?? 0;
                 var strConditionIndex = data["seq"]?.ToString()?.Trim() ?? "";
                 var strConditionName = "";
                 var conditonObject = Common.conditionObjectList.Find(o => o.조건식번호 == strConditionIndex);
@@ -706,7 +701,7 @@ namespace CyvoLio
                                         }
                                         else if ("00".Equals(callOption))
                                         {
-                                            현재가 = (int)hogaPrice.getHogaPrice(현재가, (int)buyHogaNumericUpDown.Value, 종목코드);
+                                            현재가 = hogaPrice.getHogaPrice(현재가, (int)buyHogaNumericUpDown.Value, 종목코드);
                                         }
 
                                         var result = openApi.SendOrder("주식주문", account, 1, 종목코드, quantity, 현재가, callOption, "");
