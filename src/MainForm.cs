@@ -448,10 +448,10 @@ namespace CyvoLio
                 if (data.EntType.Equals("I"))
                 {
                     CommonFunction.WriteMessage(messagTextBox, "[매수조건식 종목편입][" + strConditionName + "][" + 종목코드 + "][" + 종목명 + "]");
-                    var isMultiTrading = true;
+                    var isNewItem = true;
                     var rowIndex = 0;
 
-                    // Looks for an existing row with this code. isMultiTrading stays true only
+                    // Looks for an existing row with this code. isNewItem stays true only
                     // when the code is not yet listed, and in that case a new row is added.
                     // Otherwise the existing row's entry count goes up.
                     for (var i = 0; i < conditionItemDataGridView.RowCount; i++)
@@ -459,12 +459,12 @@ namespace CyvoLio
                         if (종목코드.Equals(conditionItemDataGridView["조건종목_종목코드", i].Value.ToString()))
                         {
                             rowIndex = i;
-                            isMultiTrading = false;
+                            isNewItem = false;
                             break;
                         }
                     }
 
-                    if (isMultiTrading)
+                    if (isNewItem)
                     {
                         conditionItemDataGridView.Rows.Insert(0);
                         conditionItemDataGridView["조건종목_구분", 0].Value = strAction;
@@ -531,7 +531,7 @@ namespace CyvoLio
                                 {
                                     if (종목코드.Equals(stockDataGridView["잔고_종목코드", i].Value.ToString()))
                                     {
-                                        decimal tempTM평가금액 = decimal.Parse(stockDataGridView["잔고_매입금액", i].Value.ToString().Replace(",", ""));
+                                        decimal 매입금액 = decimal.Parse(stockDataGridView["잔고_매입금액", i].Value.ToString().Replace(",", ""));
                                         totalTradingviewBuyCount = ToInt(stockDataGridView["잔고_트레이딩뷰매수횟수", i].Value);
                                         orderCount = (int)tradingviewCountNumericUpDown.Value;
                                         if (tradingviewRadioButton1.Checked)
@@ -540,12 +540,12 @@ namespace CyvoLio
                                             // not a share count. Example: a purchase amount of
                                             // 1,000,000 at 10% gives 100,000. That value later
                                             // becomes the order budget.
-                                            orderCount = (int)(tempTM평가금액 * ((int)tradingviewPercentNumericUpDown.Value * 0.01m));
+                                            orderCount = (int)(매입금액 * ((int)tradingviewPercentNumericUpDown.Value * 0.01m));
                                         }
 
                                         var maxAmount = tradingviewMaxNumericUpDown.Value;
                                         var maxOrderCnt = (int)tradingviewMaxCountNumericUpDown.Value;
-                                        if (tradingviewMaxCheckBox.Checked == true && tempTM평가금액 > maxAmount)
+                                        if (tradingviewMaxCheckBox.Checked == true && 매입금액 > maxAmount)
                                         {
                                             CommonFunction.WriteMessage(messagTextBox, "-------------------------------------------");
                                             CommonFunction.WriteMessage(messagTextBox, "[조건식 주문]조건식 분할매수 최대한도를 초과 하였습니다.");
